@@ -1,3 +1,4 @@
+using System.Linq;
 using UnityEngine;
 using BepInEx;
 using BepInEx.Configuration;
@@ -48,8 +49,7 @@ namespace RadioPlus
                 }
                 // Only clip names are recorded, so a later clone with different clip objects of
                 // the same names still counts as a match.
-                storedOrder[__instance] = System.Linq.Enumerable.ToArray(
-                    System.Linq.Enumerable.Select(__result, c => c.name));
+                storedOrder[__instance] = __result.Select(c => c.name).ToArray();
             }
         }
 
